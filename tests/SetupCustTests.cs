@@ -137,11 +137,29 @@ namespace CustomSteps.Tests
         }
 
         [Fact]
+        public void PingSvrSucc_ReadsAChineseSummary()
+        {
+            string ping = Path.Combine(this.target, "ping");
+            File.WriteAllText(ping, "#!/bin/sh\necho '    数据包: 已发送 = 4，已接收 = 4，丢失 = 0 (0% 丢失)，'\n");
+            Process.Start("chmod", "+x " + ping).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", this.target + Path.PathSeparator + path);
+            try
+            {
+                Assert.True(SetupCust.PingSvrSucc("localhost"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
         public void WriteOption_PointsEveryChildAtTheServerKeepingSchemeAndPort()
         {
             File.WriteAllText(this.target + "App.exe.config",
                 "<configuration><system.runtime.remoting><application><client url=\"tcp://old:9002/PubIO\">" +
-                "<wellknown url=\"tcp://old:9002/PubIO\" /><wellknown url=\"http://old:8080/Other.rem\" />" +
+                "<!-- services --><wellknown url=\"tcp://old:9002/PubIO\" /><wellknown url=\"http://old:8080/Other.rem\" />" +
                 "</client></application></system.runtime.remoting></configuration>");
 
             SetupCust.WriteOption(State("newhost", this.target, "App"));

@@ -99,7 +99,7 @@ namespace CustomSteps.Install
             }
             catch (Exception ex)
             {
-                msg += ex.Message + "\n" + msg;
+                msg = ex.Message + "\n" + msg;
                 throw new InstallException(ex.Message + "\n" + ex.Source + "\n" + ex.StackTrace + "\n" + (ex.InnerException != null ? ex.InnerException.Message : "") + ex.TargetSite);
             }
             finally
@@ -170,9 +170,10 @@ namespace CustomSteps.Install
             Process objp = Process.Start(objpsi);
             objp.WaitForExit();
             string strValue = objp.StandardOutput.ReadToEnd();
-            // Success requires the literal text "(0% loss)" in ping's output, so any lost packet
-            // counts as unreachable.
-            bool ret = strValue.IndexOf("(0% loss)") != -1;
+            objp.Dispose();
+            // Success requires a loss figure of 0% in ping's summary, such as "(0% loss)" or, on a
+            // Chinese Windows, "(0% 丢失)", so any lost packet counts as unreachable.
+            bool ret = System.Text.RegularExpressions.Regex.IsMatch(strValue, @"(?<!\d)0%");
             return ret;
         }
         #endregion
@@ -194,7 +195,7 @@ namespace CustomSteps.Install
                 client0.Attributes["url"].Value = "tcp://" + svraddr + ":9002/PubIO";
                 msg += ";set svrobj url=tcp://" + svraddr + ":9002/PubIO";
                 // Every child element must carry a url with at least two colons.
-                foreach (XmlNode node in client0.ChildNodes)
+                foreach (XmlNode node in client0.SelectNodes("*"))
                 {
                     string url = node.Attributes["url"].Value.ToString();
                     string[] strs = url.Split(':');
