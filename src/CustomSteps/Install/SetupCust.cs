@@ -153,7 +153,7 @@ namespace CustomSteps.Install
         }
 
         /// <summary>
-        /// pringsvrsucc连接到指定的ip地址来判断是否正常
+        /// PingSvrSucc连接到指定的ip地址来判断是否正常
         /// </summary>
         /// <param name="svraddr"></param>
         /// <returns></returns>
