@@ -131,7 +131,7 @@ namespace CustomSteps.Install
                         msg += "能成功创建服务端代理，但不能定位到指定的测试服务对象！可能的原因是：服务端程序启动异常，请查看服务器上的日志（控制面板->管理工具->事件查看器）";
                     else
                     {
-                        msg += "服务定位正常，服务器时间为：" + (DateTime)okobj;
+                        msg += "服务定位正常，服务器时间为：" + okobj;
                         ret = true;
                     }
                 }
@@ -173,8 +173,7 @@ namespace CustomSteps.Install
             objp.Dispose();
             // Success requires a loss figure of 0% in ping's summary, such as "(0% loss)" or, on a
             // Chinese Windows, "(0% 丢失)", so any lost packet counts as unreachable.
-            bool ret = System.Text.RegularExpressions.Regex.IsMatch(strValue, @"(?<!\d)0%");
-            return ret;
+            return System.Text.RegularExpressions.Regex.IsMatch(strValue, @"(?<!\d)0%");
         }
         #endregion
 
@@ -197,7 +196,7 @@ namespace CustomSteps.Install
                 // Every child element must carry a url with at least two colons.
                 foreach (XmlNode node in client0.SelectNodes("*"))
                 {
-                    string url = node.Attributes["url"].Value.ToString();
+                    string url = node.Attributes["url"].Value;
                     string[] strs = url.Split(':');
                     node.Attributes["url"].Value = strs[0] + "://" + svraddr + ":" + strs[2];
                 }
